@@ -15,7 +15,7 @@ namespace MuCompilador.Instalador.Controls
             TxtStatus.Text = text;
         }
 
-        public void SetProgress(double percent, bool indeterminate)
+        public void SetProgress(double percent, bool indeterminate = false)
         {
             UpdateProgress.IsIndeterminate = indeterminate;
             if (!indeterminate)
