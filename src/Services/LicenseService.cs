@@ -6,7 +6,7 @@ namespace MuCompilador.Instalador.Services;
 
 public class LicenseService
 {
-    private const string ApiUrl = "https://license-server.example/check_license.php";
+    private static string ApiUrl => $"{ServerUrl}/check_license.php";
 
     public async Task<(bool ok, string message, string expires, string allowedDomain, string updatesFolder)> ValidateAsync(
         string user,
@@ -161,6 +161,16 @@ public class LicenseService
         return host;
     }
 
-    public static string LicensePanelUrl => "https://license-server.example/login.php";
+    public static string LicensePanelUrl => $"{ServerUrl}/login.php";
+
+    /// <summary>Dirección del servidor de licencias y actualizaciones; la variable MUCOMPILADOR_SERVER_URL la reemplaza.</summary>
+    public static string ServerUrl
+    {
+        get
+        {
+            var configured = Environment.GetEnvironmentVariable("MUCOMPILADOR_SERVER_URL");
+            return (string.IsNullOrWhiteSpace(configured) ? "https://license-server.example" : configured.Trim()).TrimEnd('/');
+        }
+    }
 
 }

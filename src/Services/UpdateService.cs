@@ -9,7 +9,7 @@ namespace MuCompilador.Instalador.Services;
 
 public static class UpdateService
 {
-    private const string VersionConfigUrl = "https://license-server.example/version_config.json";
+    private static string VersionConfigUrl => $"{LicenseService.ServerUrl}/version_config.json";
     private const string DefaultZipName = "installer_compiler_update.zip";
     private static readonly string UpdateLogPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "installer_compiler_update.log");
     private static readonly string UpdateLogFallbackPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MuCompilador", "installer_compiler_update.log");
@@ -70,7 +70,7 @@ public static class UpdateService
                 }
             }
 
-            var downloadUrl = $"https://license-server.example/updates/{zipName}";
+            var downloadUrl = $"{LicenseService.ServerUrl}/updates/{zipName}";
             window.SetStatus("Descargando actualización...");
             var zipPath = await DownloadSelfUpdateZipAsync(client, downloadUrl, window, cancellationToken);
             if (string.IsNullOrWhiteSpace(zipPath) || !File.Exists(zipPath))
