@@ -74,6 +74,7 @@ namespace MuCompilador.Instalador
             {
                 TxtStatus.Text = "Error de conexión.";
                 TxtStatus.Foreground = Brushes.Red;
+                BtnLogin.IsEnabled = true;
                 MessageBox.Show("Error al conectar con el servidor de licencias:\n" + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
@@ -82,6 +83,7 @@ namespace MuCompilador.Instalador
             {
                 TxtStatus.Text = result.message;
                 TxtStatus.Foreground = Brushes.Red;
+                BtnLogin.IsEnabled = true;
                 MessageBox.Show(result.message, "Error de Licencia", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
