@@ -114,8 +114,14 @@ namespace MuCompilador.Instalador
 
             try
             {
-                _project = JsonConvert.DeserializeObject<InstallerEditorProjectFile>(File.ReadAllText(dialog.FileName))
+                var project = JsonConvert.DeserializeObject<InstallerEditorProjectFile>(File.ReadAllText(dialog.FileName))
                     ?? throw new InvalidDataException("El archivo está vacío.");
+                foreach (var layout in project.PreviewLayouts)
+                {
+                    new BrushConverter().ConvertFromString(layout.ForegroundHex);
+                    new BrushConverter().ConvertFromString(layout.BackgroundHex);
+                }
+                _project = project;
             }
             catch (Exception ex)
             {
