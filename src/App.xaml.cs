@@ -3,12 +3,13 @@ using System.Net;
 using System.IO;
 using System.Windows;
 using MuCompilador.Instalador.Controls;
+using MuCompilador.Instalador.Services;
 using System.Threading;
 using System.Threading.Tasks;
 
 namespace MuCompilador.Instalador
 {
-    public partial class App : System.Windows.Application
+    public partial class App : Application
     {
         protected override void OnStartup(StartupEventArgs e)
         {
@@ -17,13 +18,13 @@ namespace MuCompilador.Instalador
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             base.OnStartup(e);
-            MuCompilador.Instalador.Services.UpdateService.WriteBootstrapLog();
+            UpdateService.WriteBootstrapLog();
             var updateWindow = new UpdateWindow();
             updateWindow.Show();
             updateWindow.ContentRendered += async (_, _) =>
             {
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-                var updateTask = MuCompilador.Instalador.Services.UpdateService.CheckAndUpdateAsync(updateWindow, cts.Token);
+                var updateTask = UpdateService.CheckAndUpdateAsync(updateWindow, cts.Token);
                 var delayTask = Task.Delay(TimeSpan.FromSeconds(16));
                 var completed = await Task.WhenAny(updateTask, delayTask);
                 bool applied = completed == updateTask && await updateTask;
@@ -36,7 +37,7 @@ namespace MuCompilador.Instalador
                     return;
                 }
                 var loginWindow = new LoginWindow();
-                base.MainWindow = loginWindow;
+                MainWindow = loginWindow;
                 loginWindow.Show();
                 ShutdownMode = ShutdownMode.OnMainWindowClose;
                 updateWindow.Close();
@@ -50,7 +51,7 @@ namespace MuCompilador.Instalador
             e.Handled = true;
         }
 
-        private void CurrentDomain_UnhandledException(object sender, System.UnhandledExceptionEventArgs e)
+        private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
             if (e.ExceptionObject is Exception ex)
             {
@@ -62,8 +63,8 @@ namespace MuCompilador.Instalador
         {
             try
             {
-                var path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "installer_compiler_crash.log");
-                System.IO.File.AppendAllText(path, DateTime.Now + Environment.NewLine + ex + Environment.NewLine + "----------------" + Environment.NewLine);
+                var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "installer_compiler_crash.log");
+                File.AppendAllText(path, DateTime.Now + Environment.NewLine + ex + Environment.NewLine + "----------------" + Environment.NewLine);
             }
             catch
             {
