@@ -65,7 +65,7 @@ namespace MuCompilador.Instalador
             TxtStatus.Foreground = Brushes.Blue;
             BtnLogin.IsEnabled = false;
 
-            (bool success, string message, string expDate, string licenseDomain, string updatesFolder ) result;
+            (bool success, string message, string expDate, string licenseDomain, string updatesFolder) result;
             try
             {
                 result = await _licenseService.ValidateAsync(user, pass, hwid);
@@ -114,7 +114,7 @@ namespace MuCompilador.Instalador
                 };
 
                 var main = new MainWindow(session);
-            System.Windows.Application.Current.MainWindow = main;
+                Application.Current.MainWindow = main;
                 main.Show();
                 Close();
             }
@@ -134,7 +134,7 @@ namespace MuCompilador.Instalador
         {
             try
             {
-                return System.Windows.Application.Current?.Resources[key] as string is string s && !string.IsNullOrWhiteSpace(s)
+                return Application.Current?.Resources[key] is string s && !string.IsNullOrWhiteSpace(s)
                     ? s
                     : fallback;
             }
@@ -148,7 +148,7 @@ namespace MuCompilador.Instalador
         {
             try
             {
-                var path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "installer_compiler_login_error.log");
+                var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "installer_compiler_login_error.log");
                 File.AppendAllText(path,
                     DateTime.Now + Environment.NewLine + ex + Environment.NewLine + "----------------" + Environment.NewLine);
             }
@@ -226,13 +226,13 @@ namespace MuCompilador.Instalador
         {
             var dict = new ResourceDictionary();
             dict.Source = new Uri($"Resources/Strings.{lang}.xaml", UriKind.Relative);
-            System.Windows.Application.Current.Resources.MergedDictionaries.Clear();
-            System.Windows.Application.Current.Resources.MergedDictionaries.Add(dict);
+            Application.Current.Resources.MergedDictionaries.Clear();
+            Application.Current.Resources.MergedDictionaries.Add(dict);
 
             // re-add common resources so styled buttons remain intact after cleaning merged dictionaries
-            System.Windows.Application.Current.Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("Resources/ButtonStyles.xaml", UriKind.Relative) });
-            System.Windows.Application.Current.Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("Resources/ButtonStyles2.xaml", UriKind.Relative) });
-            System.Windows.Application.Current.Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("Resources/ProgressBarStyles.xaml", UriKind.Relative) });
+            Application.Current.Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("Resources/ButtonStyles.xaml", UriKind.Relative) });
+            Application.Current.Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("Resources/ButtonStyles2.xaml", UriKind.Relative) });
+            Application.Current.Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("Resources/ProgressBarStyles.xaml", UriKind.Relative) });
         }
 
         private void SetLanguageSelection(string lang)
@@ -247,14 +247,13 @@ namespace MuCompilador.Instalador
             }
         }
 
-        private void CmbLoginLanguage_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private void CmbLoginLanguage_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (CmbLoginLanguage.SelectedItem is ComboBoxItem cbi && cbi.Tag is string tag)
             {
                 _settings.Language = tag;
                 ApplyLanguage(tag);
                 SaveLoginSettings();
-                return;
             }
         }
 
@@ -289,9 +288,9 @@ namespace MuCompilador.Instalador
 
                     using (var sha = SHA256.Create())
                     {
-                        var bytes = System.Text.Encoding.UTF8.GetBytes(raw);
+                        var bytes = Encoding.UTF8.GetBytes(raw);
                         var hash = sha.ComputeHash(bytes);
-                        var sb = new System.Text.StringBuilder();
+                        var sb = new StringBuilder();
                         foreach (var b in hash)
                             sb.Append(b.ToString("x2"));
                         return sb.ToString();
@@ -309,7 +308,7 @@ namespace MuCompilador.Instalador
             try
             {
                 if (!string.IsNullOrWhiteSpace(TxtHardwareId.Text))
-                    System.Windows.Clipboard.SetText(TxtHardwareId.Text);
+                    Clipboard.SetText(TxtHardwareId.Text);
             }
             catch
             {
