@@ -1,5 +1,4 @@
 using System.Net.Http;
-using System.Text.Json;
 using Newtonsoft.Json.Linq;
 
 namespace MuCompilador.Instalador.Services;
@@ -53,8 +52,7 @@ public class LicenseService
     {
         try
         {
-            var token = JToken.Parse(body);
-            return token as JObject;
+            return JToken.Parse(body) as JObject;
         }
         catch
         {
